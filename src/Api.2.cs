@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Setu.Server.Db;
 
 namespace Setu.Server;
 
@@ -116,7 +115,7 @@ public partial class Api
                 var nid = n["id"]?.ToString();
                 // Data sources in a namespace appear twice: as child nodes, and as full copies
                 // under data.dataSources.
-                var inNs = all.Where(d => d["namespaceId"]?.ToString() == nid).Select(ff).ToList();
+                var inNs = all.Where(d => d["namespaceId"]?.ToString() == nid).Select(DataSourceNode).ToList();
                 var node = Clone(n);
                 // node.data.dataSources is always an array, even when empty.
                 node["dataSources"] = new JsonArray(all.Where(d => d["namespaceId"]?.ToString() == nid).Select(d => (JsonNode?)Clone(d)).ToArray());
@@ -132,7 +131,7 @@ public partial class Api
             foreach (var d in all)
             {
                 var nid = d["namespaceId"]?.ToString();
-                if (nid == null || !knownNs.Contains(nid)) tree.Add(ff(d));
+                if (nid == null || !knownNs.Contains(nid)) tree.Add(DataSourceNode(d));
             }
             return R.Ok(tree);
         };
@@ -309,8 +308,8 @@ public partial class Api
 
         // ---- SQL execution ----
         _routes["rdb/dml/execute"] = x => R.Ok(ExecuteMany(x, x.S("sql") ?? "", true));
-        _routes["rdb/dml/execute_ddl"] = gg;
-        _routes["rdb/dml/execute_update"] = gh;
+        _routes["rdb/dml/execute_ddl"] = ExecSql;
+        _routes["rdb/dml/execute_update"] = QuerySql;
         _routes["rdb/dml/execute_table"] = x =>
         {
             var table = x.S("tableName");

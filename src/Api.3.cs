@@ -97,7 +97,7 @@ public partial class Api
             {
                 string cn = d.Quote(sample[i].Name);
                 sb.Append(", COUNT(").Append(cn).Append(") AS n").Append(i);
-                if (!NoUnique(sample[i])) sb.Append(", COUNT(DISTINCT ").Append(cn).Append(") AS d").Append(i);
+                if (!TypeMask(sample[i])) sb.Append(", COUNT(DISTINCT ").Append(cn).Append(") AS d").Append(i);
             }
             sb.Append(" FROM ").Append(q);
 
@@ -135,7 +135,7 @@ public partial class Api
                 }
 
             // Leading / trailing spaces in text columns
-            foreach (var col in sample.Where(Tx).Take(12))
+            foreach (var col in sample.Where(TypeString).Take(12))
             {
                 string cn = d.Quote(col.Name);
                 try
@@ -148,7 +148,7 @@ public partial class Api
             }
 
             // Negative values where the name suggests a quantity
-            foreach (var col in sample.Where(kk => NumTy(kk)).Where(kk => Regex.IsMatch(kk.Name, @"price|amount|qty|quantity|total|age|salary|cost|balance|stock", RegexOptions.IgnoreCase)).Take(10))
+            foreach (var col in sample.Where(kk => TypeNumeric(kk)).Where(kk => Regex.IsMatch(kk.Name, @"price|amount|qty|quantity|total|age|salary|cost|balance|stock", RegexOptions.IgnoreCase)).Take(10))
             {
                 string cn = d.Quote(col.Name);
                 try
@@ -386,7 +386,7 @@ public partial class Api
         return stmts.Select(s => (object)new Dictionary<string, object?> { ["sql"] = s }).ToList();
     }
 
-    private static string DataDir() =>
+    internal static string DataDir() =>
         Environment.GetEnvironmentVariable("SETU_DATA") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".setu");
 
     private static string NewToken()

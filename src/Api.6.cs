@@ -36,7 +36,7 @@ public partial class Api
             _store.SetKv("u:users", users.ToJsonString());
             return R.Ok(new Dictionary<string, object?> { ["token"] = NewSession(name), ["user"] = name, ["role"] = "admin" });
         };
-        _routes["setu/auth/login"] = Login;
+        _routes["setu/auth/login"] = SignIn;
         _routes["setu/auth/logout"] = x =>
         {
             // This removes every session of the current user, not just the one that made the

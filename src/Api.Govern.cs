@@ -42,7 +42,7 @@ public partial class Api
             var user = x.S("user");
             var items = _store.List("audit").AsEnumerable().Reverse()
                 .Where(a => (q == "" || (a["sql"]?.ToString() + " " + a["conn"]?.ToString() + " " + a["user"]?.ToString() + " " + a["note"]?.ToString()).ToLowerInvariant().Contains(q))
-                         && (slow <= 0 || IntOf(a["ms"]) >= slow)
+                         && (slow <= 0 || IntOf(a["ms"], 0) >= slow)
                          && (!writesOnly || a["write"]?.ToString() == "true")
                          && (string.IsNullOrEmpty(user) || a["user"]?.ToString() == user))
                 .Take(limit).Select(a => (object?)a).ToList();
@@ -81,7 +81,7 @@ public partial class Api
                 {
                     foreach (var st in Executor.Split(expanded)) { using var cmd = c.C.CreateCommand(); cmd.CommandText = st; cmd.CommandTimeout = 600; var n = cmd.ExecuteNonQuery(); if (n > 0) affected += n; }
                     return 0;
-                }, write: true);
+                }, prepare: true);
                 msg = "Executed" + (affected > 0 ? ", " + affected + " row(s) affected" : "");
             }
             catch (Exception ex) { ok = false; msg = ex.Message; }
@@ -196,7 +196,7 @@ public partial class Api
                 {
                     foreach (var st in Executor.Split(sql)) { using var cmd = c.C.CreateCommand(); cmd.CommandText = st; cmd.CommandTimeout = 1800; var n = cmd.ExecuteNonQuery(); if (n > 0) affected += n; }
                     return 0;
-                }, write: true);
+                }, prepare: true);
                 msg = "Script finished" + (affected > 0 ? ", " + affected + " row(s) affected" : "");
                 steps.Add(msg);
             }

@@ -316,7 +316,7 @@ public partial class Api
             var why = WriteBlock(x, ds);
             if (why != null)
             {
-                Audit(x, ds, x.S("databaseName"), sqlText, false, 0, 0, "blocked: " + why, blocked: true);
+                Audit(x, ds, x.S("databaseName"), sqlText, false, 0, 0, "blocked: " + why, write: true);
                 return new List<object?> { FailResult(sqlText, why) };
             }
             // Without the "approved" flag, a write on an approval connection is stored as a
@@ -336,7 +336,7 @@ public partial class Api
                     ["at"] = DateTime.UtcNow.ToString("o"),
                     ["state"] = "pending",
                 });
-                Audit(x, ds, x.S("databaseName"), sqlText, true, 0, 0, "sent for approval #" + id, blocked: true);
+                Audit(x, ds, x.S("databaseName"), sqlText, true, 0, 0, "sent for approval #" + id, write: true);
                 // The notification body is cut to 500 characters plus an ellipsis so a large
                 // script does not flood the hook.
                 Hook("approval", "📝 Approval needed on " + (ds["alias"]?.ToString() ?? "a connection"),

@@ -165,14 +165,14 @@ public partial class Api
     }
     object ExecSql(Ctx x)
     {
-        var r = ExecuteMany(x, x.S("sql") ?? "", write: false);
+        var r = ExecuteMany(x, x.S("sql") ?? "", editorPaging: false);
         // Only the last statement's result is returned. An empty script yields a plain success
         // object.
         return R.Ok(r.Count > 0 ? r[r.Count - 1] : new Dictionary<string, object?> { ["success"] = true });
     }
     object QuerySql(Ctx x)
     {
-        var r = ExecuteMany(x, x.S("sql") ?? "", write: false);
+        var r = ExecuteMany(x, x.S("sql") ?? "", editorPaging: false);
         return R.Ok(r.Count > 0 ? r[r.Count - 1] : new Dictionary<string, object?> { ["success"] = true });
     }
     // Step 2 - column TYPE checks.
@@ -209,7 +209,7 @@ public partial class Api
                 Fails[k] = f;
             }
             // A failure to write the audit entry never changes the reply.
-            try { Audit(x, null, null, "LOGIN FAILED for " + name, false, 0, 0, "auth"); } catch { }
+            try { Audit(x, null, null, "LOGIN FAILED for " + name, false, 0, 0, "auth", false); } catch { }
             return R.Fail("Wrong user name or password.");
         }
         // A successful sign-in clears the failure count for that name.
