@@ -45,7 +45,7 @@ public class MySqlDialect : Dialect
         => Q.Query(c, "SELECT table_name AS name FROM information_schema.views WHERE table_schema = " + Db + " ORDER BY table_name", "@d", db).Select(r => Q.Str(r, "name")!).ToList();
 
     public override List<ColInfo> Columns(DbConnection c, string? db, string? schema, string table) => Q.Query(c,
-        "SELECT column_name AS name, column_type AS ctype, data_type AS dtype, is_nullable AS nullable, column_default AS def, extra, column_key AS ckey, column_comment AS cmt,\n" +
+        "SELECT column_name AS name, column_type AS ctype, data_type AS dtype, is_nullable AS nullable, NULLIF(column_default, 'NULL') AS def, extra, column_key AS ckey, column_comment AS cmt,\n" +
         " ordinal_position AS pos, COALESCE(character_maximum_length, numeric_precision) AS len, numeric_scale AS scale\n" +
         "FROM information_schema.columns WHERE table_schema = " + Db + " AND table_name = @t ORDER BY ordinal_position", "@d", db, "@t", table)
         .Select(r => new ColInfo
