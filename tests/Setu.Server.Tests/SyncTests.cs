@@ -32,6 +32,15 @@ public class SyncTests
         Assert.Equal((1, 1), (report["updated"]!.GetValue<int>(), report["removed"]!.GetValue<int>()));
         Assert.Equal(new[] { "kept" }, Titles(b));
 
+        // An edit made here after the peer's delete outlives that delete.
+        var late = Report(a, "late"); b.Ok("setu/sync/import", new { bundle = a.Ok("setu/sync/export") });
+        a.Ok("setu/doc/delete", new { kind = "report", id = late });
+        var bLate = b.Ok("setu/doc/list", new { kind = "report", k = "title", v = "late" })![0]!;
+        Thread.Sleep(20);
+        b.Ok("setu/doc/save", new { kind = "report", doc = new { id = bLate["id"]!.GetValue<long>(), title = "late" } });
+        Assert.Equal(0, b.Ok("setu/sync/import", new { bundle = a.Ok("setu/sync/export") })!["report"]!["removed"]!.GetValue<int>());
+        Assert.Equal(new[] { "kept", "late" }, Titles(b));
+
         Report(b, "local only");
         b.Ok("setu/sync/import", new { bundle = a.Ok("setu/sync/export"), mode = "replace" });
         Assert.Equal(new[] { "kept" }, Titles(b));
