@@ -197,7 +197,7 @@ public partial class Api
             return R.Ok(sug);
 
             object? Sug(string name, string kind, string col, double? expect) => new Dictionary<string, object?>
-            { ["name"] = name, ["kind"] = kind, ["columnName"] = col, ["tableName"] = table, ["dataSourceId"] = dsId, ["expect"] = expect };
+            { ["name"] = name, ["rule"] = kind, ["column"] = col, ["table"] = table, ["ds"] = dsId, ["db"] = x.S("databaseName"), ["schema"] = x.S("schemaName"), ["value"] = expect };
         };
 
         // ── Pipelines ──

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts the servers the tests talk to, all on 127.0.0.1: MariaDB (3306) and
 # PostgreSQL (5432), each with the user setu / setu, and an sshd (2222) with the user setutunnel /
-# setutunnel in front of them. Safe to run again.
+# setutunnel in front of them, and python3-aiosmtpd for the tests to start. Safe to run again.
 set -euo pipefail
 pkgs="mariadb-server postgresql openssh-server python3-aiosmtpd"
 if ! dpkg -s $pkgs >/dev/null 2>&1; then

@@ -111,7 +111,7 @@ public class Server : IDisposable
     public static List<List<string?>> Rows(JsonNode? result) => result!["dataList"]!.AsArray()
         .Select(r => r!.AsArray().Skip(1).Select(c => c!["value"]?.ToString()).ToList()).ToList();
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         try { if (!_p.HasExited) { _p.Kill(true); _p.WaitForExit(10000); } } catch { }
         _http.Dispose();

@@ -75,6 +75,11 @@ public class SqlTests(SharedServer s)
         var r = Exec(new { dataSourceId = id, sql = "SELECT {{" + tag + "Twice}} / 3 FROM p" })[0];
         Assert.Equal("14", Col(r, 0)[0]);
         Assert.Equal("SELECT ((SUM(amount)) * 2) / 3 FROM p", r!["sql"]!.ToString());
+        s.Ok("setu/doc/save", new { kind = "metric", doc = new { name = tag + "Name", type = "dimension", expr = "upper(name)" } });
+        s.Ok("setu/doc/save", new { kind = "metric", doc = new { name = tag + "Loop", expr = "1 + {{" + tag + "Loop}}" } });
+        Assert.Equal("SELECT upper(name) FROM p", Exec(new { dataSourceId = id, sql = "SELECT {{" + tag + "Name}} FROM p" })[0]!["sql"]!.ToString());
+        Assert.Contains("in a loop", s.Call("rdb/dml/execute", new { dataSourceId = id, sql = "SELECT {{" + tag + "Loop}}" })["errorMessage"]!.ToString());
+        Assert.Contains("Unknown business term {{" + tag + "Gone}}", s.Call("rdb/dml/execute", new { dataSourceId = id, sql = "SELECT {{" + tag + "Gone}}" })["errorMessage"]!.ToString());
     }
 
     [Fact]
