@@ -312,8 +312,8 @@ namespace Setu.Server
         public override string BrowseSql(string db, string schema, string table, int pageNo, int pageSize, string orderClause = null, string filter = null)
         {
             // The skip is (pageNo - 1) * pageSize, e.g. page 3 of 50 skips 100 documents; page 1
-            // omits skip entirely.
-            return "db." + table + ".find({})" + (pageNo > 1 ? ".skip(" + ((pageNo - 1) * pageSize) + ")" : "") + ".limit(" + pageSize + ")";
+            // omits skip entirely. One document past the page tells whether a next page exists.
+            return "db." + table + ".find({})" + (pageNo > 1 ? ".skip(" + ((pageNo - 1) * pageSize) + ")" : "") + ".limit(" + (pageSize + 1) + ")";
         }
 
         public override List<string> Databases(DbConnection c)
