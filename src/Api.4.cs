@@ -189,9 +189,8 @@ public partial class Api
         {
             string name = a["name"]?.ToString() ?? "Alert";
             string title = becomeFired ? "🔔 " + name + " is firing" : recover ? "✅ " + name + " is back to normal" : "⚠ " + name + " could not run";
-            long evId = _store.NextId("alertev");
             var evObj = new JsonObject { ["alertId"] = aid, ["name"] = name, ["state"] = state, ["title"] = title, ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") };
-            _store.Put("alertev", evId, evObj);
+            long evId = _store.Add("alertev", evObj);
             // Keep only the most recent 300 events.
             if (evId > 300) _store.Delete("alertev", evId - 300);
             Notify(a, title, msg);

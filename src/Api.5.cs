@@ -166,8 +166,8 @@ public partial class Api
             if (VersionKinds.Contains(kind))
             {
                 var old = _store.Get(kind, id);
-                if (old != null && !SameContent(old, node)) SaveVersion(x, kind, id, old);
                 if (old != null && node["folder"] == null && old["folder"] != null) node["folder"] = old["folder"]!.DeepClone();
+                if (old != null && !SameContent(old, node)) SaveVersion(x, kind, id, old);
                 node["uid"] = old?["uid"]?.ToString() ?? node["uid"]?.ToString() ?? Guid.NewGuid().ToString("N");
                 node["updatedAt"] = DateTime.UtcNow.ToString("o");
                 node["updatedBy"] = UserOf(x);

@@ -231,7 +231,7 @@ public partial class Api
         };
         routes["setu/sync/config"] = x =>
         {
-            if (x.Args["folder"] != null || x.Args["auto"] != null)
+            if (x.Args["folder"] != null || x.Args["auto"] != null || x.Args["connections"] != null)
             {
                 var c = JsonNode.Parse(_store.GetKv("u:sync") ?? "{}") as JsonObject ?? new JsonObject();
                 if (x.Args["folder"] != null) c["folder"] = x.S("folder") ?? "";

@@ -172,8 +172,7 @@ public partial class Api
             r["lastValue"] = value == null ? null : JsonValue.Create(value);
             r["lastMsg"] = msg;
             if (rid > 0) _store.Put("dq", rid, r);
-            long idr = _store.NextId("dqrun");
-            _store.Put("dqrun", idr, new JsonObject { ["ruleId"] = rid.ToString(), ["name"] = r["name"]?.ToString(), ["state"] = state, ["value"] = value == null ? null : JsonValue.Create(value), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+            long idr = _store.Add("dqrun", new JsonObject { ["ruleId"] = rid.ToString(), ["name"] = r["name"]?.ToString(), ["state"] = state, ["value"] = value == null ? null : JsonValue.Create(value), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
             // Keeps only the newest 6000 run rows: writing run 6001 deletes run 1, so each write
             // removes at most the single row that just fell out of the window. Ids that were never
             // written are not swept later.
@@ -184,8 +183,7 @@ public partial class Api
             if (state != "pass" && before != state)
             {
                 string kind = state == "fail" ? "❌ Data check failed: " : "⚠ Data check could not run: ";
-                long ida = _store.NextId("alertev");
-                _store.Put("alertev", ida, new JsonObject { ["alertId"] = 0, ["name"] = r["name"]?.ToString() ?? "Data check", ["state"] = state, ["title"] = kind + (r["name"]?.ToString() ?? "rule"), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+                long ida = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = r["name"]?.ToString() ?? "Data check", ["state"] = state, ["title"] = kind + (r["name"]?.ToString() ?? "rule"), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
                 if (ida > 300) _store.Delete("alertev", ida - 300);
                 Hook("dq", kind + (r["name"]?.ToString() ?? "rule"), msg);
             }
@@ -303,16 +301,14 @@ public partial class Api
         p["lastRun"] = DateTime.UtcNow.ToString("o");
         p["lastState"] = state; p["lastMsg"] = msg; p["lastRows"] = wrote;
         if (id > 0) _store.Put("pipe", id, p);
-        long rid = _store.NextId("piperun");
-        _store.Put("piperun", rid, new JsonObject { ["pipeId"] = id.ToString(), ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = state, ["msg"] = msg, ["rows"] = wrote, ["ms"] = sw.ElapsedMilliseconds, ["trigger"] = trigger, ["at"] = DateTime.UtcNow.ToString("o") });
+        long rid = _store.Add("piperun", new JsonObject { ["pipeId"] = id.ToString(), ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = state, ["msg"] = msg, ["rows"] = wrote, ["ms"] = sw.ElapsedMilliseconds, ["trigger"] = trigger, ["at"] = DateTime.UtcNow.ToString("o") });
         // The newest 2000 pipeline runs are kept, with the same trimming scheme as dqrun.
         if (rid > 2000) _store.Delete("piperun", rid - 2000);
         // Only scheduled runs raise alerts. Manual runs return their error to the caller.
         if (state == "error" && trigger == "schedule")
         {
             string title = "⚠ Pipeline failed: " + (p["name"]?.ToString() ?? "Pipeline");
-            long ida = _store.NextId("alertev");
-            _store.Put("alertev", ida, new JsonObject { ["alertId"] = 0, ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = "error", ["title"] = title, ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+            long ida = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = "error", ["title"] = title, ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
             // The shared alert log keeps its newest 300 events.
             if (ida > 300) _store.Delete("alertev", ida - 300);
             Hook("job", title, msg);

@@ -229,8 +229,7 @@ public partial class Api
         j["lastRun"] = DateTime.UtcNow.ToString("o");
         j["lastState"] = state; j["lastMsg"] = msg; j["lastRows"] = rows; j["lastMs"] = sw.ElapsedMilliseconds;
         if (jobGateId > 0) _store.Put("job", jobGateId, j);
-        var rid = _store.NextId("jobrun");
-        _store.Put("jobrun", rid, new JsonObject
+        var rid = _store.Add("jobrun", new JsonObject
         {
             ["jobId"] = jobGateId.ToString(), ["name"] = j["name"]?.ToString() ?? "Job", ["state"] = state,
             ["msg"] = msg, ["steps"] = new JsonArray(steps.Select(s => (JsonNode?)JsonValue.Create(s)).ToArray()),
@@ -242,8 +241,7 @@ public partial class Api
         if (state == "error" && trigger == "schedule")
         {
             Hook("job", "⚠ Job failed: " + (j["name"]?.ToString() ?? "Job"), msg);
-            var evid = _store.NextId("alertev");
-            _store.Put("alertev", evid, new JsonObject { ["alertId"] = 0, ["name"] = j["name"]?.ToString() ?? "Job", ["state"] = "error",
+            _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = j["name"]?.ToString() ?? "Job", ["state"] = "error",
                 ["title"] = "⚠ Job failed: " + (j["name"]?.ToString() ?? "Job"), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
             if (j["notify"] is JsonObject) Notify(j, "Setu job failed: " + (j["name"]?.ToString() ?? "Job"), msg);
         }

@@ -56,9 +56,9 @@ public class PgDialect : Dialect {
             return new ColInfo { Name = Q.Str(r, "name")!, ColumnType = len != null ? dt + "(" + len + ")" : dt, TypeName = Q.Str(r, "udt"), Nullable = Q.Str(r, "nullable") == "YES", Default = def, PrimaryKey = Q.Bool(r, "pk"), AutoIncrement = def != null && def.StartsWith("nextval(", StringComparison.OrdinalIgnoreCase), Comment = Q.Str(r, "cmt"), Position = Q.Int(r, "pos") ?? 0, Size = len, Scale = Q.Int(r, "scale") };
           }).ToList();
   public override List<IdxInfo> Indexes(DbConnection c, string? db, string? schema, string table) => Q.Query(c,
- "SELECT i.relname AS name, a.attname AS col, ix.indisunique AS uniq, ix.indisprimary AS prim\nFROM pg_class t JOIN pg_index ix ON t.oid=ix.indrelid JOIN pg_class i ON i.oid=ix.indexrelid JOIN pg_namespace n ON n.oid=t.relnamespace\nJOIN pg_attribute a ON a.attrelid=t.oid AND a.attnum = ANY(ix.indkey) WHERE n.nspname=@s AND t.relname=@t ORDER BY i.relname", "@s", string.IsNullOrEmpty(schema) ? "public" : schema, "@t", table).Select(r => new IdxInfo { Name = Q.Str(r, "name")!, Column = Q.Str(r, "col")!, Unique = Q.Bool(r, "uniq"), Primary = Q.Bool(r, "prim") }).ToList();
+ "SELECT i.relname AS name, a.attname AS col, ix.indisunique AS uniq, ix.indisprimary AS prim\nFROM pg_class t JOIN pg_index ix ON t.oid=ix.indrelid JOIN pg_class i ON i.oid=ix.indexrelid JOIN pg_namespace n ON n.oid=t.relnamespace\nJOIN pg_attribute a ON a.attrelid=t.oid AND a.attnum = ANY(ix.indkey) WHERE n.nspname=@s AND t.relname=@t ORDER BY i.relname, array_position(ix.indkey::int2[], a.attnum)", "@s", string.IsNullOrEmpty(schema) ? "public" : schema, "@t", table).Select(r => new IdxInfo { Name = Q.Str(r, "name")!, Column = Q.Str(r, "col")!, Unique = Q.Bool(r, "uniq"), Primary = Q.Bool(r, "prim") }).ToList();
   public override List<string[]> ForeignKeys(DbConnection c, string? db, string? schema) => Q.Query(c,
- "SELECT kcu.table_name AS t, kcu.column_name AS col, ccu.table_name AS rt, ccu.column_name AS rcol, tc.constraint_name AS nm FROM information_schema.table_constraints tc JOIN information_schema.key_column_usage kcu ON tc.constraint_name = kcu.constraint_name AND tc.table_schema = kcu.table_schema JOIN information_schema.constraint_column_usage ccu ON ccu.constraint_name = tc.constraint_name AND ccu.table_schema = tc.table_schema WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_schema = @s",
+ "SELECT c.relname AS t, a.attname AS col, r.relname AS rt, ra.attname AS rcol, k.conname AS nm FROM pg_constraint k JOIN pg_namespace n ON n.oid = k.connamespace JOIN pg_class c ON c.oid = k.conrelid JOIN pg_class r ON r.oid = k.confrelid CROSS JOIN unnest(k.conkey, k.confkey) AS u(ak, rk) JOIN pg_attribute a ON a.attrelid = k.conrelid AND a.attnum = u.ak JOIN pg_attribute ra ON ra.attrelid = k.confrelid AND ra.attnum = u.rk WHERE k.contype = 'f' AND n.nspname = @s",
  "@s", string.IsNullOrEmpty(schema) ? "public" : schema).Select(r => new[] { Q.Str(r, "t")!, Q.Str(r, "col")!, Q.Str(r, "rt")!, Q.Str(r, "rcol")!, Q.Str(r, "nm")! }).ToList();
   /// <summary>
   /// Sets search_path so unqualified names in later statements on this connection resolve to the
@@ -180,7 +180,7 @@ public static class Dialects {
       ci.Path = p;
       return ci;
     }
-    var m = Regex.Match(url, @"^jdbc:[a-z0-9]+:(?://)?([^:/;?]+)(?::(\d+))?(?:/([^?;]*))?", RegexOptions.IgnoreCase);
+    var m = Regex.Match(url, @"^jdbc:[a-z0-9]+:(?:thin:@)?(?://)?([^:/;?]+)(?::(\d+))?(?:/([^?;]*))?", RegexOptions.IgnoreCase);
     if (m.Success) { ci.Host = m.Groups[1].Value; if (m.Groups[2].Success) ci.Port = int.Parse(m.Groups[2].Value); if (m.Groups[3].Success && m.Groups[3].Value != "") ci.Database = m.Groups[3].Value; }
     // A SQL Server style databaseName property overrides any database taken from the URL path.
     var dbName = Regex.Match(url, @"databaseName=([^;]+)", RegexOptions.IgnoreCase);

@@ -45,6 +45,7 @@ public class AutomationTests(AutomationServer s) : IClassFixture<AutomationServe
         var id = Save("report", new { title = "v1", sql = "SELECT 1" });
         s.Ok("setu/lib/folder", new { kind = "report", id, folder = "Finance" });
         var uid = Doc("report", id)["uid"]!.ToString();
+        Save("report", new { id, title = "v1", sql = "SELECT 1" });
         Save("report", new { id, title = "v1", sql = "SELECT 1", folder = "Finance", lastSent = "now" });
         Assert.Empty(s.Ok("setu/ver/list", new { refKind = "report", refId = id.ToString() })!.AsArray());
         Save("report", new { id, title = "v2", sql = "SELECT 2" });
@@ -280,6 +281,8 @@ public class AutomationTests(AutomationServer s) : IClassFixture<AutomationServe
         Save("job", new { name = "broken job", ds = s.Ds, sql = "SELECT nope", schedule = new { everyMin = 60 }, notify = new { email = "jobfail@example.test" } });
         var dq = Save("dq", new { name = "sched check", ds = s.Ds, rule = "min_rows", table = "orders", value = 99, everyMin = 60 });
         var pipe = Save("pipe", new { name = "sched pipe", src = new { ds = s.Ds, sql = "SELECT 1 AS one" }, dst = new { ds = s.Ds, table = "sched_out" }, schedule = new { everyMin = 60 } });
+        var batch = Enumerable.Range(1, 16).Select(i => (Job: Save("job", new { name = "batch job " + i, ds = s.Ds, sql = "SELECT 1 AS one", schedule = new { everyMin = 60 } }),
+            Dq: Save("dq", new { name = "batch check " + i, ds = s.Ds, rule = "min_rows", table = "orders", value = 1, everyMin = 60 }))).ToArray();
         string[] Hooked() => s.Posts("/sched").Select(p => JsonNode.Parse(p)!["text"]!.ToString().Split('\n')[0]).Order().ToArray();
         Assert.True(AutomationServer.Within(45, () => Hooked().Length == 3 && s.Mails("sched@example.test").Length == 1 && s.Mails("jobfail@example.test").Length == 1
             && s.Posts("/sched-job").Length == 1 && s.Ok("setu/pipe/runs", new { id = pipe.ToString() })!.AsArray().Count == 1), string.Join(" | ", Hooked()));
@@ -287,6 +290,9 @@ public class AutomationTests(AutomationServer s) : IClassFixture<AutomationServe
         Assert.Equal("schedule", s.Ok("setu/job/runs", new { id = job })!.AsArray().Single()!["trigger"]!.ToString());
         Assert.Equal("fail", s.Ok("setu/dq/history", new { id = dq.ToString() })!.AsArray().Single()!["state"]!.ToString());
         Assert.Equal("ok", s.Ok("setu/pipe/runs", new { id = pipe.ToString() })!.AsArray().Single()!["state"]!.ToString());
+        // Jobs and checks due in one tick run side by side, and each keeps a run record of its own.
+        Assert.True(AutomationServer.Within(20, () => batch.All(b => s.Ok("setu/job/runs", new { id = b.Job })!.AsArray().Count == 1
+            && s.Ok("setu/dq/history", new { id = b.Dq.ToString() })!.AsArray().Count == 1)));
     }
 
     [Fact]

@@ -75,6 +75,7 @@ public class BrowseTests(SharedServer s)
     {
         var id = Engines.NewPostgres(s, "CREATE SCHEMA sales; CREATE TABLE sales.customers(id serial PRIMARY KEY, name varchar(50) NOT NULL, email text UNIQUE);" +
             "COMMENT ON TABLE sales.customers IS 'people'; CREATE TABLE sales.orders(id int PRIMARY KEY, customer_id int REFERENCES sales.customers(id));" +
+            "CREATE TABLE sales.lines(order_id int, sku text, PRIMARY KEY (sku, order_id)); CREATE TABLE sales.picks(o int, s text, FOREIGN KEY (s, o) REFERENCES sales.lines(sku, order_id));" +
             "CREATE VIEW sales.v AS SELECT name FROM sales.customers", out var db);
         Assert.Contains(db, Engines.Names(L(s.Ok("rdb/database/list", new { dataSourceId = id }))));
         var tree = s.Ok("rdb/database/database_schema_list", new { dataSourceId = id, databaseName = db })!["databases"]!.AsArray();
@@ -83,7 +84,7 @@ public class BrowseTests(SharedServer s)
         var args = new { dataSourceId = id, databaseName = db, schemaName = "sales", tableName = "customers" };
         Assert.Equal(new[] { "public", "sales" }, Engines.Names(L(s.Ok("rdb/ddl/schema_list", args))));
         var tables = L(s.Ok("rdb/table/list", args));
-        Assert.Equal(new[] { "customers", "orders" }, Engines.Names(tables));
+        Assert.Equal(new[] { "customers", "lines", "orders", "picks" }, Engines.Names(tables));
         Assert.Equal("people", tables[0]!["comment"]!.ToString());
         Assert.Equal(new[] { "v" }, Engines.Names(L(s.Ok("rdb/view/list", args))));
         var cols = Cols(args);
@@ -91,7 +92,11 @@ public class BrowseTests(SharedServer s)
         Assert.Equal("character varying(50)", Col(cols, "name")["columnType"]!.ToString());
         Assert.Contains(Idx(args).AsArray(), i => i!["type"]!.ToString() == "UNIQUE");
         Assert.Equal("customers_pkey", Idx(args, "rdb/table/key_list").AsArray().Single()!["name"]!.ToString());
-        Assert.Equal("customers", s.Ok("setu/er/schema", args)!["fks"]![0]!["to"]!.ToString());
+        var fks = s.Ok("setu/er/schema", args)!["fks"]!.AsArray().Select(f => f!["from"] + "." + f["fromCol"] + ">" + f["to"] + "." + f["toCol"]).Order();
+        Assert.Equal(new[] { "orders.customer_id>customers.id", "picks.o>lines.order_id", "picks.s>lines.sku" }, fks);
+        // A key's columns come in the index's own order, not by name.
+        var key = Idx(new { dataSourceId = id, databaseName = db, schemaName = "sales", tableName = "lines" }, "rdb/table/key_list").AsArray().Single()!;
+        Assert.Equal(new[] { "sku", "order_id" }, key["columnList"]!.AsArray().Select(c => c!["name"]!.ToString()));
         Assert.StartsWith("CREATE TABLE \"sales\".\"customers\" (", s.Ok("rdb/table/export", args)!.ToString());
     }
 

@@ -115,6 +115,9 @@ public class ConnectionTests(SharedServer s)
         Assert.Equal(("db1", 6000, "sales"), (ci.Host, ci.Port, ci.Database));
         ci = Dialects.Parse(new JsonObject { ["url"] = "jdbc:sqlserver://db1;databaseName=hr" }, Dialects.Get("SQLSERVER")!);
         Assert.Equal(("db1", 1433, "hr"), (ci.Host, ci.Port, ci.Database));
+        var oracle = Dialects.Get("ORACLE")!;
+        ci = Dialects.Parse(new JsonObject { ["url"] = oracle.UrlSample }, oracle);
+        Assert.Equal(("localhost", 1521, "FREEPDB1"), (ci.Host, ci.Port, ci.Database));
         ci = Dialects.Parse(new JsonObject { ["url"] = "jdbc:postgresql://db1:6000/sales", ["host"] = "db2", ["port"] = "7000", ["database"] = "ops" }, pg);
         Assert.Equal(("db2", 7000, "ops"), (ci.Host, ci.Port, ci.Database));
         ci = Dialects.Parse(new JsonObject { ["url"] = "jdbc:postgresql://db1/sales", ["port"] = "0" }, pg);

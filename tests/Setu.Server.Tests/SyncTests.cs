@@ -54,7 +54,9 @@ public class SyncTests
         using var b = new Server(null, null);
         Report(a, "from a");
         a.Ok("setu/sync/config", new { folder });
+        a.Ok("setu/sync/config", new { connections = false });
         Assert.EndsWith("setu-sync.json", a.Ok("setu/sync/push")!["file"]!.ToString());
+        Assert.Null(JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "setu-sync.json")))!["connections"]);
         Assert.Contains("Choose a sync folder", b.Call("setu/sync/pull")["errorMessage"]!.ToString());
         b.Ok("setu/sync/config", new { folder, auto = true });
         Assert.Equal(1, b.Ok("setu/sync/pull")!["report"]!["added"]!.GetValue<int>());
