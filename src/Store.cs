@@ -96,7 +96,7 @@ public class Store
         {
             using var c = new SqliteConnection(_cs); c.Open();
             // Gives one past the highest id in the kind, so ids 1, 2, 5 give 6, and an empty kind
-            // gives 1. Nothing is reserved until Put writes the row; Add does both in one step.
+            // gives 1. Nothing is reserved until Put writes the row.
             using var cmd = c.CreateCommand(); cmd.CommandText = "SELECT COALESCE(MAX(id),0)+1 FROM docs WHERE kind=$k"; cmd.Parameters.AddWithValue("$k", kind);
             return Convert.ToInt64(cmd.ExecuteScalar());
         }
