@@ -117,7 +117,7 @@ public static class Ai
                 if (key.Length > 0) req.Headers.Add("Authorization", "Bearer " + key);
             }));
             // A reply with no choices yields an empty string rather than an exception.
-            return resp?["choices"]?[0]?["message"]?["content"]?.ToString() ?? "";
+            return resp?["choices"] is JsonArray { Count: > 0 } choices ? choices[0]?["message"]?["content"]?.ToString() ?? "" : "";
         }
     }
 
@@ -153,8 +153,8 @@ public static class Ai
     static string ExtractSql(string text, bool strict)
     {
         // Strict mode matches only a ```sql fence, so doctor mode skips its ```ddl blocks; loose
-        // mode takes the first fence of any kind, with or without a language tag.
-        var m = Regex.Match(text, strict ? @"```sql\s*\n(.*?)```" : @"```(?:sql)?\s*\n?(.*?)```",
+        // mode takes the first fence of any kind, with or without a language tag, and leaves the tag out.
+        var m = Regex.Match(text, strict ? @"```sql\s*\n(.*?)```" : @"```(?:sql|\w+(?=[ \t]*\n))?\s*\n?(.*?)```",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         // Returns an empty string when there is no fence, not null.
         return m.Success ? m.Groups[1].Value.Trim() : "";

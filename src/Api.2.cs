@@ -87,12 +87,13 @@ public partial class Api
         {
             var probe = Clone(x.Args);
             // When testing a saved connection with a blank password, the stored password is
-            // reused, so an edit form does not have to resend it. The stored record itself is not
-            // changed.
+            // reused, so an edit form does not have to resend it, but only toward the saved engine,
+            // URL, host and port. The stored record itself is not changed.
             if (x.L("id") > 0 && (probe["password"] == null || probe["password"]!.ToString() == ""))
             {
                 var saved = _store.Get("ds", x.L("id"));
-                if (saved != null) probe["password"] = saved["password"]?.DeepClone();
+                if (saved != null && new[] { "type", "url", "host", "port" }.All(k => (probe[k]?.ToString() ?? "") == (saved[k]?.ToString() ?? "")))
+                    probe["password"] = saved["password"]?.DeepClone();
             }
             // A SELECT 1 round trip proves the connection works. Any connection or query error
             // propagates out of this route.
@@ -297,11 +298,12 @@ public partial class Api
         };
         _routes["pin/table/delete"] = x =>
         {
-            // Removal matches only the data source and table name, so same-named pins under
-            // different databases or schemas are removed together.
+            // Removal matches the data source, database, schema and table name, as IsPinned does.
             foreach (var p in _store.List("pin"))
                 if (p["dataSourceId"]?.ToString() == x.L("dataSourceId").ToString()
-                    && p["tableName"]?.ToString() == (x.S("tableName") ?? ""))
+                    && p["tableName"]?.ToString() == (x.S("tableName") ?? "")
+                    && (p["databaseName"]?.ToString() ?? "") == (x.S("databaseName") ?? "")
+                    && (p["schemaName"]?.ToString() ?? "") == (x.S("schemaName") ?? ""))
                     _store.Delete("pin", Convert.ToInt64(p["id"]!.ToString()));
             return R.Ok(null);
         };

@@ -144,12 +144,13 @@ public partial class Api
         long.TryParse(a["ds"]?.ToString(), out var dsId);
         var ds = _store.Get("ds", dsId) ?? throw new Exception("The connection for this alert no longer exists.");
         string sql = AssertReadOnly(a["sql"]?.ToString() ?? "");
-        var t = RunQuery(ds, a["db"]?.ToString(), a["schema"]?.ToString(), sql, null, 1000);
         var cond = a["cond"] as JsonObject;
         string kind = cond?["kind"]?.ToString() ?? "rows"; string op = cond?["op"]?.ToString() ?? ">";
         // An absent or unparsable threshold leaves thresh at 0, because TryParse writes 0 on
         // failure.
         double thresh = 0; if (cond != null && cond["value"] != null) double.TryParse(cond["value"]!.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out thresh);
+        // A row count is read at least one row past its threshold, so every comparison with it is decided.
+        var t = RunQuery(ds, a["db"]?.ToString(), a["schema"]?.ToString(), sql, null, kind == "rows" ? (int)Math.Clamp(Math.Floor(thresh) + 1, 1000, int.MaxValue - 1) : 1000);
         double val; if (kind == "rows") val = t.Rows.Count;
         else { val = double.NaN; if (t.Rows.Count > 0 && t.Rows[0].Length > 0 && t.Rows[0][0] != null && double.TryParse(t.Rows[0][0]!.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) val = d; }
         bool firing = false;

@@ -352,6 +352,8 @@ public partial class Api
             int cap = Math.Min(500_000, Math.Max(1, x.I("limit", 100_000)));
             using var cn = new SqliteConnection("Data Source=:memory:");
             cn.Open();
+            // The user's SQL may attach no file of the server's, nor write one with VACUUM INTO.
+            SQLitePCL.raw.sqlite3_limit(cn.Handle, SQLitePCL.raw.SQLITE_LIMIT_ATTACHED, 0);
             var loadLog = new List<object>();
             foreach (var s in sources)
             {

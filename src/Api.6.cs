@@ -329,7 +329,7 @@ public partial class Api
         // really streams — this is about how fast it runs, not how big the answer is.
         _routes["setu/perf/time"] = x =>
         {
-            var sql = Glossary.Expand(_store, AssertReadOnly((x.S("sql") ?? "").Trim()));
+            var sql = AssertReadOnly(Glossary.Expand(_store, (x.S("sql") ?? "").Trim()));
             // Runs are clamped to 1–7. For example, a request for 10 runs becomes 7, and 0 becomes
             // 1.
             var runs = Math.Max(1, Math.Min(7, x.I("runs", 3)));

@@ -277,7 +277,8 @@ public partial class Api
                 {
                     var pat  = e?["pattern"]?.ToString();
                     var sty  = e?["style"]?.ToString() ?? "last4";
-                    if (!string.IsNullOrWhiteSpace(pat)) list.Add((new Regex(pat!, RegexOptions.IgnoreCase), sty));
+                    // A pattern that is no valid regular expression drops only its own rule.
+                    if (!string.IsNullOrWhiteSpace(pat)) try { list.Add((new Regex(pat!, RegexOptions.IgnoreCase), sty)); } catch (ArgumentException) { }
                 }
         }
         catch { }

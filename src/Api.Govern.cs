@@ -71,6 +71,8 @@ public partial class Api
             }
             long.TryParse(req["ds"]?.ToString(), out var connId);
             var o = _store.Get("ds", connId) ?? throw new Exception("The connection no longer exists.");
+            // The request is claimed before it runs, so two admins approving it at once run it once.
+            lock (_approving) if (!_approving.Add(x.L("id"))) throw new Exception("This request was already decided.");
             var sql = req["sql"]?.ToString() ?? "";
             var sw = Stopwatch.StartNew();
             string msg; bool ok = true; int affected = 0;

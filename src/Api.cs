@@ -18,6 +18,7 @@ public partial class Api
     const string MigTable = "setu_migrations";
     readonly Dictionary<string, Func<Ctx, object>> _routes = new();
     readonly Dictionary<string, KeyValuePair<DateTime, string>> _schemaCache = new();
+    readonly HashSet<long> _approving = new();
     DateTime lastSyncTick = DateTime.MinValue;
 
     public Api(Store store)
@@ -103,9 +104,10 @@ public partial class Api
             if (!IsWrite(sql)) throw new Exception("Only changes need a dry run.");
             var why = WriteBlock(x, ds);
             if (why != null) throw new Exception(why);
-            // Writes other than these four verbs are still checked against the write block above,
-            // but are answered with a note instead of being executed.
-            if (!Regex.IsMatch(sql, @"^\s*(insert|update|delete|merge)\b", RegexOptions.IgnoreCase))
+            // Writes other than these four verbs, and text of more than one statement, are still
+            // checked against the write block above, but are answered with a note instead of being
+            // executed.
+            if (!Regex.IsMatch(sql, @"^\s*(insert|update|delete|merge)\b", RegexOptions.IgnoreCase) || Executor.Split(sql).Count > 1)
                 return R.Ok(new Dictionary<string, object?>
                 {
                     ["dry"] = false,
@@ -129,9 +131,10 @@ public partial class Api
                     preview = "SELECT * FROM " + del.Groups[1].Value + (del.Groups[2].Success ? " WHERE " + del.Groups[2].Value : "");
                 if (preview != null)
                 {
-                    // The preview is capped at the first 20 rows, and any failure is swallowed
-                    // because the preview is optional; the dry run itself still runs.
-                    try { res["before"] = Executor.Run(c.C, preview, 1, 20, 0, 20, 0); }
+                    // The preview is capped at the first 20 rows and masked as a query's result is,
+                    // and any failure is swallowed because the preview is optional; the dry run
+                    // itself still runs.
+                    try { var before = Executor.Run(c.C, preview, 1, 20, 0, 20, 0); ApplyMask(ds, before); res["before"] = before; }
                     catch { }
                 }
                 using var tx = c.C.BeginTransaction();

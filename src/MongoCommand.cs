@@ -110,7 +110,7 @@ public class MongoCommand : VirtualCommand
         // then the cursor chain  .limit() / .skip() / .sort() / .project()
         var rest = text.Substring(close + 1);
         BsonDocument sort = null, project = null;
-        // A chain with no limit returns at most 1000 documents; a negative limit is raised to 0.
+        // A chain with no limit, or with a zero or negative one, returns at most 1000 documents.
         int top = 1000, skip = 0;
         // Stages are consumed left to right until something that is not a known cursor stage
         // appears; anything after that is ignored. toArray and pretty are accepted and have no
@@ -123,7 +123,7 @@ public class MongoCommand : VirtualCommand
             var a = Balanced(rest, o, out int c);
             switch (m.Groups[1].Value)
             {
-                case "limit":   top = Math.Max(0, int.Parse(a.Trim())); break;
+                case "limit":   if (int.Parse(a.Trim()) is var n && n > 0) top = n; break;
                 // int.Parse throws on a non-numeric argument, which fails the whole query.
                 case "skip":    skip = int.Parse(a.Trim()); break;
                 case "sort":    sort = Doc(a); break;
@@ -238,13 +238,13 @@ public class MongoCommand : VirtualCommand
     private static List<string> SplitArgs(string s)
     {
         var result = new List<string>();
-        int depth = 0; char quote = '\0';
+        int depth = 0; char quote = '\0'; bool escaped = false;
         var cur = new StringBuilder();
         foreach (var ch in s)
         {
-            // Unlike Balanced, escapes are not handled here, so a backslash-escaped quote ends the
-            // string.
-            if (quote != '\0') { cur.Append(ch); if (ch == quote) quote = '\0'; continue; }
+            // As in Balanced, a backslash inside a string skips the next character, so an escaped
+            // quote does not end the string.
+            if (quote != '\0') { cur.Append(ch); if (escaped) escaped = false; else if (ch == '\\') escaped = true; else if (ch == quote) quote = '\0'; continue; }
             if (ch == '"' || ch == '\'') { quote = ch; cur.Append(ch); continue; }
             if (ch == '{' || ch == '[' || ch == '(') depth++;
             if (ch == '}' || ch == ']' || ch == ')') depth--;

@@ -81,7 +81,7 @@ public class AiRouteTests : IClassFixture<AiProvider>, IClassFixture<SharedAiSer
     {
         const string fences = "```ddl\nCREATE INDEX i ON a(x)\n```\n```sql\nSELECT x FROM a WHERE x > 0\n```";
         Assert.Equal("SELECT x FROM a WHERE x > 0", Chat(new { dataSourceId = ds, mode = "doctor", sql = "SELECT x FROM a", extra = fences })["sql"]!.ToString());
-        Assert.Equal("ddl\nCREATE INDEX i ON a(x)", Chat(new { dataSourceId = ds, mode = "edit", prompt = fences })["sql"]!.ToString());
+        Assert.Equal("CREATE INDEX i ON a(x)", Chat(new { dataSourceId = ds, mode = "edit", prompt = fences })["sql"]!.ToString());
         Assert.Equal("SELECT 3", Chat(new { dataSourceId = ds, prompt = "```\nSELECT 3\n```" })["sql"]!.ToString());
         Assert.Equal("", Chat(new { dataSourceId = ds, mode = "doctor", sql = "SELECT 1" })["sql"]!.ToString());
     }
@@ -114,6 +114,12 @@ public class AiRouteTests : IClassFixture<AiProvider>, IClassFixture<SharedAiSer
         Assert.Equal(new[] { "2" }, Server.Rows(dry["before"]).Select(r => r[0]));
         Assert.Equal(2, s.Ok("rdb/dml/count", new { dataSourceId = ds, sql = "SELECT x FROM a WHERE x < 10" })!.GetValue<long>());
         Assert.Contains("cannot be previewed", s.Ok("setu/agent/dry", new { dataSourceId = ds, sql = "CREATE TABLE c(z)" })!["note"]!.ToString());
+        // A masked connection's preview is masked, and text of two statements is not run.
+        var m = Engines.NewSqlite(s, "CREATE TABLE m(id INTEGER, email TEXT); INSERT INTO m VALUES (1, 'asha@example.com')");
+        s.Ok("connection/datasource/update", new { id = m, opts = new { mask = true } });
+        Assert.Equal("a•••@example.com", Server.Rows(s.Ok("setu/agent/dry", new { dataSourceId = m, sql = "DELETE FROM m WHERE id = 1" })!["before"])[0][1]);
+        Assert.Contains("cannot be previewed", s.Ok("setu/agent/dry", new { dataSourceId = m, sql = "DELETE FROM m WHERE id = 1; CREATE TABLE gone(z)" })!["note"]!.ToString());
+        Assert.False(s.Call("rdb/dml/count", new { dataSourceId = m, tableName = "gone" })["success"]!.GetValue<bool>());
         Assert.Equal("Only changes need a dry run.", s.Call("setu/agent/dry", new { dataSourceId = ds, sql = "SELECT * FROM a" })["errorMessage"]!.ToString());
     }
 

@@ -88,6 +88,11 @@ public class AutomationTests(AutomationServer s) : IClassFixture<AutomationServe
         Assert.Equal(3, s.Posts("/alert").Length);
         Assert.Contains("Queue is firing", s.Posts("/alert")[0]);
         Assert.True(AutomationServer.Within(10, () => s.Mails("ops@example.test").Length == 3));
+
+        // A row count is compared past the 1000 rows a value alert reads.
+        doc["sql"] = "WITH RECURSIVE r(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM r WHERE n < 1500) SELECT n FROM r";
+        doc["cond"] = new JsonObject { ["kind"] = "rows", ["op"] = ">", ["value"] = 1200 };
+        Assert.Equal("firing", s.Ok("setu/alert/preview", new { doc })!["state"]!.ToString());
     }
 
     [Fact]

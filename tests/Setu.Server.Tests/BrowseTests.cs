@@ -76,7 +76,7 @@ public class BrowseTests(SharedServer s)
         var id = Engines.NewPostgres(s, "CREATE SCHEMA sales; CREATE TABLE sales.customers(id serial PRIMARY KEY, name varchar(50) NOT NULL, email text UNIQUE);" +
             "COMMENT ON TABLE sales.customers IS 'people'; CREATE TABLE sales.orders(id int PRIMARY KEY, customer_id int REFERENCES sales.customers(id));" +
             "CREATE TABLE sales.lines(order_id int, sku text, PRIMARY KEY (sku, order_id)); CREATE TABLE sales.picks(o int, s text, FOREIGN KEY (s, o) REFERENCES sales.lines(sku, order_id));" +
-            "CREATE VIEW sales.v AS SELECT name FROM sales.customers", out var db);
+            "CREATE VIEW sales.v AS SELECT name FROM sales.customers; CREATE TABLE public.notes(cid int REFERENCES sales.customers(id))", out var db);
         Assert.Contains(db, Engines.Names(L(s.Ok("rdb/database/list", new { dataSourceId = id }))));
         var tree = s.Ok("rdb/database/database_schema_list", new { dataSourceId = id, databaseName = db })!["databases"]!.AsArray();
         Assert.Contains("sales", Engines.Names(L(tree.Single(d => d!["name"]!.ToString() == db)!["schemas"])));
@@ -94,6 +94,8 @@ public class BrowseTests(SharedServer s)
         Assert.Equal("customers_pkey", Idx(args, "rdb/table/key_list").AsArray().Single()!["name"]!.ToString());
         var fks = s.Ok("setu/er/schema", args)!["fks"]!.AsArray().Select(f => f!["from"] + "." + f["fromCol"] + ">" + f["to"] + "." + f["toCol"]).Order();
         Assert.Equal(new[] { "orders.customer_id>customers.id", "picks.o>lines.order_id", "picks.s>lines.sku" }, fks);
+        // A foreign key into another schema is listed with its table's schema.
+        Assert.Equal("notes", s.Ok("setu/er/schema", new { dataSourceId = id, databaseName = db, schemaName = "public" })!["fks"]!.AsArray().Single()!["from"]!.ToString());
         // A key's columns come in the index's own order, not by name.
         var key = Idx(new { dataSourceId = id, databaseName = db, schemaName = "sales", tableName = "lines" }, "rdb/table/key_list").AsArray().Single()!;
         Assert.Equal(new[] { "sku", "order_id" }, key["columnList"]!.AsArray().Select(c => c!["name"]!.ToString()));

@@ -49,6 +49,9 @@ public class ConnectionTests(SharedServer s)
         var saved = s.Ok("connection/datasource", new { id })!.AsObject();
         saved["password"] = "";
         s.Ok("connection/datasource/pre_connect", saved);
+        // The saved password goes only to the saved host.
+        saved["host"] = "localhost";
+        Assert.Contains("using password: NO", s.Call("connection/datasource/pre_connect", saved)["errorMessage"]!.ToString());
 
         saved.Remove("id"); saved["password"] = "wrong";
         var r = s.Call("connection/datasource/pre_connect", saved);

@@ -38,6 +38,11 @@ public class GovernTests
         s.Ok("setu/approval/decide", new { id = 2, approve = false }, ana);
         Assert.Equal("rejected", s.Ok("setu/approval/list", null, boss)![0]!["state"]!.ToString());
         Assert.Contains("already decided", s.Call("setu/approval/decide", new { id = 2, approve = true }, ana)["errorMessage"]!.ToString());
+        // Two approvals of one request at the same time run it once.
+        First(s.Ok("rdb/dml/execute", new { dataSourceId = appr, sql = "INSERT INTO t SELECT 8 FROM (WITH RECURSIVE r(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM r WHERE n < 2000000) SELECT COUNT(*) FROM r)" }, boss));
+        var both = new[] { ana, ana }.Select(tok => Task.Run(() => s.Call("setu/approval/decide", new { id = 3, approve = true }, tok))).ToArray();
+        Assert.Single(both, t => t.Result["success"]!.GetValue<bool>());
+        Assert.Single(Server.Rows(First(s.Ok("rdb/dml/execute", new { dataSourceId = full, sql = "SELECT a FROM t WHERE a = 8" }, boss))));
 
         var writes = s.Ok("setu/audit/list", new { writesOnly = true }, boss)!.AsArray();
         Assert.All(writes, a => Assert.True(a!["write"]!.GetValue<bool>()));

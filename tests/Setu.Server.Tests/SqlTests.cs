@@ -124,6 +124,11 @@ public class SqlTests(SharedServer s)
         var time = s.Ok("setu/perf/time", new { dataSourceId = id, sql = "SELECT * FROM p", runs = 9 })!;
         Assert.Equal(7, time["times"]!.AsArray().Count);
         Assert.Equal(3, time["rows"]!.GetValue<long>());
+        // A business term is expanded before the read-only check, so it cannot smuggle in a write.
+        var tag = Engines.NewName();
+        s.Ok("setu/doc/save", new { kind = "metric", doc = new { name = tag, type = "dimension", expr = "1; DELETE FROM p; SELECT 1" } });
+        Assert.Contains("read-only", s.Call("setu/perf/time", new { dataSourceId = id, sql = "SELECT {{" + tag + "}}" })["errorMessage"]!.ToString());
+        Assert.Equal(3, s.Ok("rdb/dml/count", new { dataSourceId = id, tableName = "p" })!.GetValue<long>());
 
         var pg = Engines.NewPostgres(s, "CREATE TABLE t(id int PRIMARY KEY); INSERT INTO t VALUES (1), (2)", out _);
         Assert.Contains("Seq Scan", s.Ok("setu/plan", new { dataSourceId = pg, sql = "SELECT * FROM t" })!["plan"]!.ToString());
@@ -242,6 +247,11 @@ public class SqlTests(SharedServer s)
         })!;
         Assert.Equal("[[\"Asha\",\"12\"],[\"Ravi\",\"1\"]]", JsonSerializerRows(r["results"]![0]));
         Assert.Equal(3, r["sources"]![1]!["rows"]!.GetValue<int>());
+        // The joined SQL reaches no file of the server's.
+        var file = Path.Combine(Server.TempDir(), "attached.db");
+        var attach = s.Ok("setu/fed/run", new { sql = "ATTACH DATABASE '" + file + "' AS f", sources = new object[] { new { alias = "c", dataSourceId = lite, table = "c" } } })!;
+        Assert.False(attach["results"]![0]!["success"]!.GetValue<bool>());
+        Assert.False(File.Exists(file));
     }
 
     static string JsonSerializerRows(JsonNode? result) => System.Text.Json.JsonSerializer.Serialize(Server.Rows(result));
