@@ -216,7 +216,7 @@ public partial class Api
         }
     }
 
-    // ------------------------------ Run Job
+    // ------------------------------ Pipelines
 
     /// <summary>Reads the source, writes the destination. One source table or the result of a SELECT,
     /// into one destination table, on the same engine or a different one.</summary>

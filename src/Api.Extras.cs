@@ -83,7 +83,7 @@ public partial class Api
     }
 
     // ─────────────────────────────────────────────────────────
-    //  Everything else on the roadmap, as a single coherent set
+    //  Notifications, versions, the library, data checks, pipelines and sync
     // ─────────────────────────────────────────────────────────
 
     private void RegisterExtras()

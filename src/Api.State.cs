@@ -146,7 +146,7 @@ public partial class Api
     static readonly Dictionary<long, DateTime> RevealUntil = new();
     static readonly Regex WriteRx = new(@"^\s*(insert|update|delete|merge|alter|create|drop|truncate|grant|revoke|exec|execute|call|replace|rename|comment|vacuum|reindex|set\s+role)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     static readonly Regex CmtRx = new(@"(--[^\n]*)|(/\*.*?\*/)", RegexOptions.Compiled | RegexOptions.Singleline);
-    // Step 1 - column NAME rules: what to hide, and HOW to hide it. Order matters.
+    // Column NAME rules: what to hide, and HOW to hide it. Order matters.
     static readonly (Regex Rx, string Level)[] MaskRules =
     {
         new(new Regex(@"(^|_)(e?mail)(_?(id|addr|address))?$", RegexOptions.IgnoreCase | RegexOptions.Compiled), "email"),
@@ -175,7 +175,7 @@ public partial class Api
         var r = ExecuteMany(x, x.S("sql") ?? "", editorPaging: false);
         return R.Ok(r.Count > 0 ? r[r.Count - 1] : new Dictionary<string, object?> { ["success"] = true });
     }
-    // Step 2 - column TYPE checks.
+    // Column TYPE checks.
     internal static bool TypeMask(ColInfo k) => Regex.IsMatch(k.ColumnType ?? "", "text|blob|image|xml|json|clob|binary|bytea", RegexOptions.IgnoreCase);
     internal static bool TypeString(ColInfo k) => Regex.IsMatch(k.ColumnType ?? "", "char|text|string", RegexOptions.IgnoreCase);
     internal static bool TypeNumeric(ColInfo k) => Regex.IsMatch(k.ColumnType ?? "", "int|decimal|numeric|float|double|real|money|number", RegexOptions.IgnoreCase);

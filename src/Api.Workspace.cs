@@ -142,7 +142,7 @@ public partial class Api
         return loaded;
     }
 
-    void Register2()
+    void RegisterWorkspace()
     {
         var r = _routes;
         // ---------- documents (JSON store) ----------

@@ -25,7 +25,7 @@ public partial class Api
     {
         _store = store;
         Register();
-        Register2();
+        RegisterWorkspace();
         RegisterJobs();
         RegisterGov();
         RegisterAgent();

@@ -9,7 +9,7 @@ using MySqlConnector;
 
 namespace Setu.Server;
 
-// ---------------- 方言实现 ----------------
+// ---------------- Dialects ----------------
 
 public class PgDialect : Dialect {
   public PgDialect(string code = "POSTGRESQL", string name = "PostgreSQL") {
