@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Data;
@@ -131,8 +133,8 @@ public partial class Api
                 ["version"] = Desktop.Version, ["dataDir"] = Desktop.DataDir, ["logFile"] = Desktop.LogFile, ["appMode"] = Desktop.AppMode,
                 ["background"] = prefs["background"]?.ToString() == "true",
                 ["updateUrl"] = prefs["updateUrl"]?.ToString() ?? (Environment.GetEnvironmentVariable("SETU_UPDATE_URL") ?? ""),
-                ["os"] = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
-                ["runtime"] = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
+                ["os"] = RuntimeInformation.OSDescription,
+                ["runtime"] = RuntimeInformation.FrameworkDescription,
                 ["backups"] = Desktop.Backups()
             });
         };
@@ -177,7 +179,7 @@ public partial class Api
             var url = prefs["updateUrl"]?.ToString();
             if (string.IsNullOrWhiteSpace(url)) url = Environment.GetEnvironmentVariable("SETU_UPDATE_URL");
             if (string.IsNullOrWhiteSpace(url)) return R.Ok(new Dictionary<string, object?> { ["configured"] = false, ["current"] = Desktop.Version });
-            using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("Setu/" + Desktop.Version);
             // This blocks the request thread until the download ends or the 12-second timeout is
             // reached.
@@ -212,7 +214,7 @@ public partial class Api
     /// This is the first 16 hex characters (8 bytes) of the SHA-256 of the UTF-8 text, in lower
     /// case. A null script hashes the same as an empty one.
     /// </summary>
-    static string Checksum(string? s) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(s ?? ""))).Substring(0, 16).ToLowerInvariant();
+    static string Checksum(string? s) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(s ?? ""))).Substring(0, 16).ToLowerInvariant();
 
     void RegisterDev()
     {

@@ -40,8 +40,8 @@ public partial class Api
                 .Select(d => (object?)Enrich(d)).ToList();
             // Page number and size are clamped to at least 1, so 0 or negative values become 1.
             // The total counts the filtered items before slicing.
-            var page = System.Math.Max(1, x.I("pageNo", 1));
-            var size = System.Math.Max(1, x.I("pageSize", 1000));
+            var page = Math.Max(1, x.I("pageNo", 1));
+            var size = Math.Max(1, x.I("pageSize", 1000));
             return R.Page(R.Slice(items, page, size), page, size, items.Count);
         };
         _routes["connection/datasource"] = x =>
@@ -225,8 +225,8 @@ public partial class Api
                 ["name"] = t.Name, ["comment"] = t.Comment, ["rows"] = t.Rows,
                 ["pinned"] = IsPinned(dsId, x.S("databaseName"), x.S("schemaName"), t.Name),
             }).OrderByDescending(t => (bool)((Dictionary<string, object?>)t!)["pinned"]!).ToList();
-            var page = System.Math.Max(1, x.I("pageNo", 1));
-            var size = System.Math.Max(1, x.I("pageSize", 1000));
+            var page = Math.Max(1, x.I("pageNo", 1));
+            var size = Math.Max(1, x.I("pageSize", 1000));
             return R.Page(R.Slice(items, page, size), page, size, items.Count);
         };
         _routes["rdb/table/table_list"] = x => R.Ok(With(x, c => c.D.Tables(c.C, c.Db, c.Schema)
@@ -315,8 +315,8 @@ public partial class Api
         _routes["rdb/dml/execute_table"] = x =>
         {
             var table = x.S("tableName");
-            var pageNo = System.Math.Max(1, x.I("pageNo", 1));
-            var pageSize = System.Math.Max(1, x.I("pageSize", 200));
+            var pageNo = Math.Max(1, x.I("pageNo", 1));
+            var pageSize = Math.Max(1, x.I("pageSize", 200));
             return R.Ok(With(x, c =>
             {
                 var where = Clause(x.S("where"), "where");
@@ -432,8 +432,8 @@ public partial class Api
                 Dialects.Get(o["type"]?.ToString());
                 return (object?)o;
             }).ToList();
-            var page = System.Math.Max(1, x.I("pageNo", 1));
-            var size = System.Math.Max(1, x.I("pageSize", 1000));
+            var page = Math.Max(1, x.I("pageNo", 1));
+            var size = Math.Max(1, x.I("pageSize", 1000));
             return R.Page(R.Slice(items, page, size), page, size, items.Count);
         };
 
@@ -444,9 +444,9 @@ public partial class Api
             var key = x.S("searchKey");
             var items = _store.List("log").Where(o => Like(o["ddl"]?.ToString(), key))
                 .OrderByDescending(o => Convert.ToInt64(o["id"]!.ToString())).Select(o => (object?)o!).ToList();
-            var page = System.Math.Max(1, x.I("pageNo", 1));
+            var page = Math.Max(1, x.I("pageNo", 1));
             // The log list shows newest entries first by numeric id, 20 per page by default.
-            var size = System.Math.Max(1, x.I("pageSize", 20));
+            var size = Math.Max(1, x.I("pageSize", 20));
             return R.Page(R.Slice(items, page, size), page, size, items.Count);
         };
         _routes["operation/log"] = x => R.Ok(_store.Get("log", x.L("id")));
@@ -507,7 +507,7 @@ public partial class Api
                     conv.Add(new KeyValuePair<string, string>(
                         m?["role"]?.ToString() ?? "user", m?["content"]?.ToString() ?? ""));
             // An empty conversation is refused before any data source or schema is loaded.
-            if (conv.Count == 0) throw new System.Exception("No question given.");
+            if (conv.Count == 0) throw new Exception("No question given.");
             var kind = DsOf(x)["type"]?.ToString() ?? "SQL";
             var schema = SchemaText(x, null);
             return R.Ok(Ai.Agent(_store, kind, schema, conv));
@@ -524,7 +524,7 @@ public partial class Api
             var head = Regex.IsMatch(sql, @"^(select|with)\b", RegexOptions.IgnoreCase)
                        && !sql.Contains(';')
                        && !Regex.IsMatch(sql, @"\b(insert|update|delete|drop|alter|truncate|create|grant|revoke|exec|execute|merge|into|call)\b", RegexOptions.IgnoreCase);
-            if (!head) throw new System.Exception("Only a single read-only SELECT statement is allowed here.");
+            if (!head) throw new Exception("Only a single read-only SELECT statement is allowed here.");
             // Marks the request for ExecuteMany as one statement, matching the single-statement
             // check above.
             x.Args["single"] = true;
@@ -535,7 +535,7 @@ public partial class Api
         {
             var sql = (x.S("sql") ?? "").Trim().TrimEnd(';').Trim();
             if (!Regex.IsMatch(sql, @"^(update|delete|insert)\b", RegexOptions.IgnoreCase) || sql.Contains(';'))
-                throw new System.Exception("Preview supports a single UPDATE, DELETE or INSERT statement.");
+                throw new Exception("Preview supports a single UPDATE, DELETE or INSERT statement.");
             return R.Ok(With(x, c =>
             {
                 // The statement runs inside a transaction that is always rolled back, so only the
@@ -550,7 +550,7 @@ public partial class Api
         _routes["setu/plan"] = x =>
         {
             var sql = (x.S("sql") ?? "").Trim().TrimEnd(';').Trim();
-            if (sql.Length == 0) throw new System.Exception("No SQL given.");
+            if (sql.Length == 0) throw new Exception("No SQL given.");
             return R.Ok(With(x, c =>
             {
                 var sb = new StringBuilder();

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Setu.Server;
@@ -11,13 +12,13 @@ public partial class Api
 
     private static string PostHooks(string? slack, string? teams, string title, string text)
     {
-        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        var sent = new System.Collections.Generic.List<string>();
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        var sent = new List<string>();
         if (!string.IsNullOrWhiteSpace(slack))
         {
             var body = new JsonObject { ["text"] = "*" + title + "*\n" + text };
-            var r = http.PostAsync(slack, new System.Net.Http.StringContent(body.ToJsonString(),
-                System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+            var r = http.PostAsync(slack, new StringContent(body.ToJsonString(),
+                Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
             if (!r.IsSuccessStatusCode) throw new Exception("Slack answered " + (int)r.StatusCode);
             sent.Add("Slack ✓");
         }
@@ -42,8 +43,8 @@ public partial class Api
                                 new JsonObject { ["type"] = "TextBlock", ["text"] = title, ["weight"] = "Bolder", ["size"] = "Medium", ["wrap"] = true },
                                 new JsonObject { ["type"] = "TextBlock", ["text"] = text, ["wrap"] = true }) } }) };
             }
-            var r = http.PostAsync(teams, new System.Net.Http.StringContent(body.ToJsonString(),
-                System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+            var r = http.PostAsync(teams, new StringContent(body.ToJsonString(),
+                Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
             if (!r.IsSuccessStatusCode) throw new Exception("Teams answered " + (int)r.StatusCode);
             sent.Add("Teams ✓");
         }

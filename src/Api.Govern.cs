@@ -278,8 +278,8 @@ public partial class Api
                     var rowsArr = new JsonArray();
                     foreach (var r in t.Rows.Take(500)) { var ro = new JsonObject(); for (int i = 0; i < t.Cols.Count; i++) ro[t.Cols[i]] = r[i] == null ? null : JsonValue.Create(r[i]?.ToString()); rowsArr.Add(ro); }
                     var payload = new JsonObject { ["job"] = j["name"]?.ToString() ?? "", ["text"] = (j["name"]?.ToString() ?? "Job") + ": " + t.Rows.Count + " row(s)", ["rowCount"] = t.Rows.Count, ["columns"] = new JsonArray(t.Cols.Select(c => (JsonNode?)JsonValue.Create(c)).ToArray()), ["rows"] = rowsArr };
-                    using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-                    var resp = http.PostAsync(url, new System.Net.Http.StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+                    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                    var resp = http.PostAsync(url, new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                     if (!resp.IsSuccessStatusCode) throw new Exception("Webhook answered " + (int)resp.StatusCode);
                     return "✓ Posted to webhook";
                 }

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -32,10 +33,10 @@ public partial class Api
                     // A value with a leading zero such as "007" or "01" is not an int, so codes
                     // keep their zeros as text; a lone "0" and a sign like "-5" still count as
                     // int.
-                    if (!long.TryParse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long _) || (s.Length > 1 && s[0] == '0')) allInt = false;
+                    if (!long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out long _) || (s.Length > 1 && s[0] == '0')) allInt = false;
                     // Leading zeros also rule out num, except a "0." prefix: "0.5" passes, "01.5"
                     // does not.
-                    if (!double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double _) || (s.Length > 1 && s[0] == '0' && !s.StartsWith("0."))) allNum = false;
+                    if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double _) || (s.Length > 1 && s[0] == '0' && !s.StartsWith("0."))) allNum = false;
                     // Once both numeric kinds are ruled out, the rest of the column cannot change
                     // the result.
                     if (!allInt && !allNum) break;
@@ -80,7 +81,7 @@ public partial class Api
                 var chunkRows = t.Rows.Skip(start).Take(per).ToList();
                 using var cmd = c.C.CreateCommand();
                 cmd.Transaction = tr;
-                var sb = new System.Text.StringBuilder("INSERT INTO " + Tn + " (" + string.Join(", ", t.Cols.Select(q)) + ") VALUES ");
+                var sb = new StringBuilder("INSERT INTO " + Tn + " (" + string.Join(", ", t.Cols.Select(q)) + ") VALUES ");
                 int pi2 = 0;
                 for (int ri = 0; ri < chunkRows.Count; ri++)
                 {
@@ -100,8 +101,8 @@ public partial class Api
                             // A value that fails to parse for its column kind is sent as the raw
                             // string. This applies to an empty string in an int or num column,
                             // since inference skipped empty values.
-                            pm.Value = kinds[i] == "int" && long.TryParse(str, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var iv) ? iv
-                                : kinds[i] == "num" && double.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dv) ? dv
+                            pm.Value = kinds[i] == "int" && long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var iv) ? iv
+                                : kinds[i] == "num" && double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) ? dv
                                 : (object)str;
                             cmd.Parameters.Add(pm); sb.Append(pm.ParameterName);
                         }

@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -83,14 +86,14 @@ namespace Setu.Server
                     ["exp"] = now + 3600
                 }.ToJsonString()));
 
-                using (var rsa = System.Security.Cryptography.RSA.Create())
+                using (var rsa = RSA.Create())
                 {
                     rsa.ImportFromPem(pem);
                     // The signature covers "header.claims" exactly as encoded; the same two
                     // strings are reused in the assertion so they match byte for byte.
                     var sig = B64(rsa.SignData(Encoding.UTF8.GetBytes(head + "." + claim),
-                        System.Security.Cryptography.HashAlgorithmName.SHA256,
-                        System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+                        HashAlgorithmName.SHA256,
+                        RSASignaturePadding.Pkcs1));
 
                     var form = new FormUrlEncodedContent(new Dictionary<string, string>
                     {
@@ -115,7 +118,7 @@ namespace Setu.Server
         private JsonNode Call(HttpMethod m, string url, JsonNode body)
         {
             var req = new HttpRequestMessage(m, url);
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token());
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token());
             if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
             var resp = Http.SendAsync(req).GetAwaiter().GetResult();
             var text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -176,7 +179,7 @@ namespace Setu.Server
             while (res["jobComplete"]?.GetValue<bool>() == false)
             {
                 if (DateTime.UtcNow > deadline) throw new Exception("The BigQuery job is still running after " + timeoutSec + " s (job " + jobId + ").");
-                System.Threading.Thread.Sleep(800);
+                Thread.Sleep(800);
                 res = Call(HttpMethod.Get, url + "/" + Uri.EscapeDataString(jobId) + "?maxResults=10000&timeoutMs=10000" + (string.IsNullOrEmpty(loc) ? "" : "&location=" + Uri.EscapeDataString(loc)), null);
             }
 
@@ -248,13 +251,13 @@ namespace Setu.Server
             try
             {
                 if (target == typeof(long)) return long.Parse(s);
-                if (target == typeof(double)) return double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+                if (target == typeof(double)) return double.Parse(s, CultureInfo.InvariantCulture);
                 // Booleans arrive as the strings "true"/"false"; anything other than "true"
                 // becomes false.
                 if (target == typeof(bool)) return s == "true";
                 // TIMESTAMP values arrive as epoch seconds in text, e.g. "1.7E9"; they are
                 // rendered as a UTC string, and when parsing fails the raw text is kept.
-                if (type == "TIMESTAMP" && double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var sec))
+                if (type == "TIMESTAMP" && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var sec))
                     return DateTime.UnixEpoch.AddSeconds(sec).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
             }
             catch { }

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
 
 namespace Setu.Server;
 
@@ -144,11 +148,11 @@ public static class NetKit
     private static readonly Dictionary<string, Tunnel> Tunnels = new();
     private static readonly object Gate = new();
 
-    private static string O(System.Text.Json.Nodes.JsonObject o, string k) => o?[k]?.ToString() ?? "";
+    private static string O(JsonObject o, string k) => o?[k]?.ToString() ?? "";
 
-    public static void Apply(System.Text.Json.Nodes.JsonObject ds, ConnInfo ci)
+    public static void Apply(JsonObject ds, ConnInfo ci)
     {
-        var opts = ds["opts"] as System.Text.Json.Nodes.JsonObject;
+        var opts = ds["opts"] as JsonObject;
         if (opts == null) return;
         ci.Extra = opts;
         ci.Ssl = O(opts, "ssl");
@@ -164,7 +168,7 @@ public static class NetKit
             if (string.IsNullOrEmpty(ci.Ssl) || ci.Ssl == "disable") ci.Ssl = "require";
         }
         // SSH tunnel: open a local forward, then redirect the connection at it.
-        var ssh = opts["ssh"] as System.Text.Json.Nodes.JsonObject;
+        var ssh = opts["ssh"] as JsonObject;
         // Missing "enabled" counts as off, so an ssh block alone opens no tunnel.
         if (ssh != null && (ssh["enabled"]?.GetValue<bool>() ?? false))
         {
@@ -173,7 +177,7 @@ public static class NetKit
         }
     }
 
-    private static int OpenTunnel(System.Text.Json.Nodes.JsonObject ssh, string dbHost, int dbPort)
+    private static int OpenTunnel(JsonObject ssh, string dbHost, int dbPort)
     {
         var host = O(ssh, "host");
         var user = O(ssh, "user");
@@ -204,7 +208,7 @@ public static class NetKit
             var keyPath = O(ssh, "keyPath");
             if (keyPath != "")
             {
-                if (!System.IO.File.Exists(keyPath)) throw new Exception("SSH tunnel: key file not found: " + keyPath);
+                if (!File.Exists(keyPath)) throw new Exception("SSH tunnel: key file not found: " + keyPath);
                 var pass = O(ssh, "passphrase");
                 var pkf = pass == "" ? new Renci.SshNet.PrivateKeyFile(keyPath) : new Renci.SshNet.PrivateKeyFile(keyPath, pass);
                 methods.Add(new Renci.SshNet.PrivateKeyAuthenticationMethod(user, pkf));
@@ -234,8 +238,8 @@ public static class NetKit
     // ---- AWS RDS IAM auth token: a SigV4 presigned URL, no AWS SDK needed ----
     private static string Enc(string s)
     {
-        var sb = new System.Text.StringBuilder();
-        foreach (var b in System.Text.Encoding.UTF8.GetBytes(s))
+        var sb = new StringBuilder();
+        foreach (var b in Encoding.UTF8.GetBytes(s))
         {
             char c = (char)b;
             if ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '-' || c == '_' || c == '.' || c == '~')
@@ -247,13 +251,13 @@ public static class NetKit
 
     private static byte[] Hmac(byte[] key, string data)
     {
-        using var h = new System.Security.Cryptography.HMACSHA256(key);
-        return h.ComputeHash(System.Text.Encoding.UTF8.GetBytes(data));
+        using var h = new HMACSHA256(key);
+        return h.ComputeHash(Encoding.UTF8.GetBytes(data));
     }
 
     private static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
 
-    public static string RdsToken(System.Text.Json.Nodes.JsonObject o, string host, int port, string user)
+    public static string RdsToken(JsonObject o, string host, int port, string user)
     {
         var region = O(o, "awsRegion");
         // Explicit options win; otherwise the standard AWS environment variables are used, and an
@@ -266,8 +270,8 @@ public static class NetKit
         if (key == "" || secret == "") throw new Exception("AWS IAM: enter an access key and secret, or set AWS_ACCESS_KEY_ID and AWS_SECRET_ACCESS_KEY on this computer.");
 
         var now = DateTime.UtcNow;
-        var amzDate = now.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
-        var date = now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+        var amzDate = now.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+        var date = now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
         var scope = date + "/" + region + "/rds-db/aws4_request";
         var hostport = host + ":" + port;
 
@@ -293,12 +297,12 @@ public static class NetKit
         // signed header "host:" with host:port, a blank line ending the header block, the
         // signed-header list, then the SHA-256 of an empty body. Any change in order, spacing or
         // the port breaks the signature.
-        var canonical = "GET\n/\n" + query + "\nhost:" + hostport + "\n\nhost\n" + Hex(System.Security.Cryptography.SHA256.HashData(Array.Empty<byte>()));
-        var sts = "AWS4-HMAC-SHA256\n" + amzDate + "\n" + scope + "\n" + Hex(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical)));
+        var canonical = "GET\n/\n" + query + "\nhost:" + hostport + "\n\nhost\n" + Hex(SHA256.HashData(Array.Empty<byte>()));
+        var sts = "AWS4-HMAC-SHA256\n" + amzDate + "\n" + scope + "\n" + Hex(SHA256.HashData(Encoding.UTF8.GetBytes(canonical)));
 
         // Signing key chain: secret -> date -> region -> "rds-db" -> "aws4_request"; each step
         // keys the HMAC with the previous result, and the order must match the scope string.
-        var k = Hmac(System.Text.Encoding.UTF8.GetBytes("AWS4" + secret), date);
+        var k = Hmac(Encoding.UTF8.GetBytes("AWS4" + secret), date);
         k = Hmac(k, region);
         k = Hmac(k, "rds-db");
         k = Hmac(k, "aws4_request");
