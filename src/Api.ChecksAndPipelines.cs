@@ -75,7 +75,7 @@ public partial class Api
             // `values_in` keeps "allowed" as a comma separated string.
             string r_values()
             {
-                var list = ((JsonNode)r["allowed"])?.ToString() ?? "";
+                var list = r["allowed"]?.ToString() ?? "";
                 // Blank entries are dropped, so "a,,b" gives two values. Each value is passed to
                 // Lit rather than placed in the SQL raw.
                 var items = list.Split(',').Select(s => s.Trim()).Where(s => s != "").ToList();

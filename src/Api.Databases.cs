@@ -240,11 +240,11 @@ public partial class Api
             {
                 var cols = c.D.Columns(c.C, c.Db, c.Schema, table!);
                 var data = cols.Select(col => ColumnDto(col, table, c.Db, c.Schema)).ToList();
-                return new Dictionary<string, object?> { ["data"] = (object?)data, ["total"] = data.Count };
+                return new Dictionary<string, object?> { ["data"] = data, ["total"] = data.Count };
             }));
         };
-        _routes["rdb/table/index_list"] = x => R.Ok(With(x, c => { var l = IndexDtos(c, x.S("tableName"), false); return new Dictionary<string, object?> { ["data"] = (object?)l, ["total"] = l.Count }; }));
-        _routes["rdb/table/key_list"] = x => R.Ok(With(x, c => { var l = IndexDtos(c, x.S("tableName"), true); return new Dictionary<string, object?> { ["data"] = (object?)l, ["total"] = l.Count }; }));
+        _routes["rdb/table/index_list"] = x => R.Ok(With(x, c => { var l = IndexDtos(c, x.S("tableName"), false); return new Dictionary<string, object?> { ["data"] = l, ["total"] = l.Count }; }));
+        _routes["rdb/table/key_list"] = x => R.Ok(With(x, c => { var l = IndexDtos(c, x.S("tableName"), true); return new Dictionary<string, object?> { ["data"] = l, ["total"] = l.Count }; }));
         _routes["rdb/table/query"] = x => R.Ok(With(x, c =>
         {
             var name = x.S("tableName");

@@ -165,9 +165,9 @@ public partial class Api
         foreach (var j in _store.List("job").ToList())
         {
             if (!IsOn(j["enabled"], true) || !JobDue(j, now)) continue;
-            var job = j; job["lastRun"] = DateTime.UtcNow.ToString("o");
-            if (long.TryParse(job["id"]?.ToString(), out var jid)) _store.Put("job", jid, job);
-            _ = Task.Run(() => { try { RunJob(job, "schedule"); } catch (Exception ex) { Console.WriteLine("[job] " + ex.Message); } });
+            j["lastRun"] = DateTime.UtcNow.ToString("o");
+            if (long.TryParse(j["id"]?.ToString(), out var jid)) _store.Put("job", jid, j);
+            _ = Task.Run(() => { try { RunJob(j, "schedule"); } catch (Exception ex) { Console.WriteLine("[job] " + ex.Message); } });
         }
     }
 

@@ -253,10 +253,8 @@ public partial class Api
         r["setu/file/load"] = x =>
         {
             string table = SafeName(x.S("table") ?? "imported");
-            var headersN = x.A("headers") ?? new JsonArray();
-            var headers = headersN;
-            var rowsN = x.A("rows") ?? new JsonArray();
-            var rows = rowsN;
+            var headers = x.A("headers") ?? new JsonArray();
+            var rows = x.A("rows") ?? new JsonArray();
             int ncol = headers.Count;
             if (ncol == 0) throw new Exception("The file has no columns.");
             var cols = new List<string>();
@@ -346,8 +344,7 @@ public partial class Api
         {
             string sql = x.S("sql") ?? "";
             if (string.IsNullOrWhiteSpace(sql)) throw new Exception("Write a query first.");
-            var srcN = x.A("sources") ?? new JsonArray();
-            var sources = srcN;
+            var sources = x.A("sources") ?? new JsonArray();
             if (sources.Count == 0) throw new Exception("Add at least one source.");
             int cap = Math.Min(500_000, Math.Max(1, x.I("limit", 100_000)));
             using var cn = new SqliteConnection("Data Source=:memory:");

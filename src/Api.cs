@@ -353,11 +353,10 @@ public partial class Api
             // pageSize is never negative; for example page 3 of 200 skips 400 rows.
             int pageNo = Math.Max(1, x.I("pageNo", 1));
             int pageSize = Math.Max(1, x.I("pageSize", 200));
-            var stmts = preStmts;
             var datas = new List<object?>();
             bool force = x.B("errorContinue", false);
             int seq = 0;
-            foreach (var s in stmts)
+            foreach (var s in preStmts)
             {
                 var w = Stopwatch.StartNew();
                 // Editor paging passes an offset and page size; otherwise every row is fetched
