@@ -265,9 +265,9 @@ public static class Ai
                 "Be concrete and honest; say so if the query already looks fine.";
             // Tells the model explicitly when there is no plan, so it does not assume one was left
             // out.
-            string duser = tables + "Query:\n" + sql + "\n" + (string.IsNullOrWhiteSpace(extra) ? "(no execution plan available)" : "Execution plan:\n" + extra);
-            string dtext = Complete(s, sys, duser).Trim();
-            return new Dictionary<string, object?> { ["text"] = dtext, ["sql"] = ExtractSql(dtext, true) };
+            string userText = tables + "Query:\n" + sql + "\n" + (string.IsNullOrWhiteSpace(extra) ? "(no execution plan available)" : "Execution plan:\n" + extra);
+            string text = Complete(s, sys, userText).Trim();
+            return new Dictionary<string, object?> { ["text"] = text, ["sql"] = ExtractSql(text, true) };
         }
         if (mode == "edit")
         {
@@ -275,8 +275,8 @@ public static class Ai
                 "Write exactly ONE statement (UPDATE, DELETE or INSERT) in a ```sql fenced block that does what the user asks, " +
                 "using only the tables and columns in the schema. Always include a WHERE clause for UPDATE and DELETE unless the user " +
                 "clearly wants every row. Never write DROP, TRUNCATE or ALTER. Then add one sentence saying what it changes.";
-            string etext = Complete(s, sys, tables + "Request: " + prompt).Trim();
-            return new Dictionary<string, object?> { ["text"] = etext, ["sql"] = ExtractSql(etext, false) };
+            string text = Complete(s, sys, tables + "Request: " + prompt).Trim();
+            return new Dictionary<string, object?> { ["text"] = text, ["sql"] = ExtractSql(text, false) };
         }
 
         var system = new StringBuilder();

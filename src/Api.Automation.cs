@@ -387,10 +387,10 @@ public partial class Api
             var data = sd.Root!.Element(ns + "sheetData");
             if (data != null)
             {
-                foreach (var rrw in data.Elements(ns + "row"))
+                foreach (var row in data.Elements(ns + "row"))
                 {
                     var rowCells = new List<string?>();
-                    foreach (var c in rrw.Elements(ns + "c"))
+                    foreach (var c in row.Elements(ns + "c"))
                     {
                         int ci = ColIndex((string?)c.Attribute("r") ?? "");
                         if (ci >= XlsxMaxCols) continue;

@@ -56,13 +56,13 @@ public partial class Api
                 "not_null" => "SELECT COUNT(*) FROM " + tq + " WHERE " + cq + " IS NULL",
                 "min_rows" or "max_rows" => "SELECT COUNT(*) FROM " + tq,
                 "freshness" => "SELECT MAX(" + cq + ") FROM " + tq,
-                "range" => r_range(),
-                "values_in" => r_values(),
-                "unique" => r_unique(),
+                "range" => RangeSql(),
+                "values_in" => ValuesInSql(),
+                "unique" => UniqueSql(),
                 _ => AssertReadOnly(r["sql"]?.ToString() ?? "")
             };
 
-            string r_range()
+            string RangeSql()
             {
                 var parts = new List<string>();
                 // A row counts as a violation when it falls below min or above max. The bounds
@@ -73,7 +73,7 @@ public partial class Api
                 return "SELECT COUNT(*) FROM " + tq + " WHERE " + string.Join(" OR ", parts);
             }
             // `values_in` keeps "allowed" as a comma separated string.
-            string r_values()
+            string ValuesInSql()
             {
                 var list = r["allowed"]?.ToString() ?? "";
                 // Blank entries are dropped, so "a,,b" gives two values. Each value is passed to
@@ -84,7 +84,7 @@ public partial class Api
             }
             // Values that appear more than once on the column. The outer query counts DUPLICATED VALUES,
             // not duplicated rows.
-            string r_unique() => "SELECT COUNT(*) FROM (SELECT " + cq + " FROM " + tq + " GROUP BY " + cq + " HAVING COUNT(*) > 1) d";
+            string UniqueSql() => "SELECT COUNT(*) FROM (SELECT " + cq + " FROM " + tq + " GROUP BY " + cq + " HAVING COUNT(*) > 1) d";
 
             var res = RunQuery(ds, db, schema, sql, null, 50);
             // Canned rules read only the first cell. A result with no rows or no columns leaves
@@ -172,19 +172,19 @@ public partial class Api
             r["lastValue"] = value == null ? null : JsonValue.Create(value);
             r["lastMsg"] = msg;
             if (rid > 0) _store.Put("dq", rid, r);
-            long idr = _store.Add("dqrun", new JsonObject { ["ruleId"] = rid.ToString(), ["name"] = r["name"]?.ToString(), ["state"] = state, ["value"] = value == null ? null : JsonValue.Create(value), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+            long runId = _store.Add("dqrun", new JsonObject { ["ruleId"] = rid.ToString(), ["name"] = r["name"]?.ToString(), ["state"] = state, ["value"] = value == null ? null : JsonValue.Create(value), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
             // Keeps only the newest 6000 run rows: writing run 6001 deletes run 1, so each write
             // removes at most the single row that just fell out of the window. Ids that were never
             // written are not swept later.
-            if (idr > 6000) _store.Delete("dqrun", idr - 6000);
+            if (runId > 6000) _store.Delete("dqrun", runId - 6000);
             // An alert is raised only on a change into fail or error. A rule that fails every run
             // alerts once, and a move from fail to error alerts again because the state still
             // differs.
             if (state != "pass" && before != state)
             {
                 string kind = state == "fail" ? "❌ Data check failed: " : "⚠ Data check could not run: ";
-                long ida = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = r["name"]?.ToString() ?? "Data check", ["state"] = state, ["title"] = kind + (r["name"]?.ToString() ?? "rule"), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
-                if (ida > 300) _store.Delete("alertev", ida - 300);
+                long eventId = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = r["name"]?.ToString() ?? "Data check", ["state"] = state, ["title"] = kind + (r["name"]?.ToString() ?? "rule"), ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+                if (eventId > 300) _store.Delete("alertev", eventId - 300);
                 Hook("dq", kind + (r["name"]?.ToString() ?? "rule"), msg);
             }
             else if (state == "pass" && before == "fail")
@@ -308,9 +308,9 @@ public partial class Api
         if (state == "error" && trigger == "schedule")
         {
             string title = "⚠ Pipeline failed: " + (p["name"]?.ToString() ?? "Pipeline");
-            long ida = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = "error", ["title"] = title, ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
+            long eventId = _store.Add("alertev", new JsonObject { ["alertId"] = 0, ["name"] = p["name"]?.ToString() ?? "Pipeline", ["state"] = "error", ["title"] = title, ["msg"] = msg, ["at"] = DateTime.UtcNow.ToString("o") });
             // The shared alert log keeps its newest 300 events.
-            if (ida > 300) _store.Delete("alertev", ida - 300);
+            if (eventId > 300) _store.Delete("alertev", eventId - 300);
             Hook("job", title, msg);
         }
         return new Dictionary<string, object> { ["state"] = state, ["msg"] = msg, ["rows"] = wrote, ["ms"] = sw.ElapsedMilliseconds };

@@ -19,7 +19,7 @@ public partial class Api
             string q(string n) => d.Quote(n);
             // SQLite gets the bare quoted table name; the other dialects qualify it with database
             // and schema.
-            string Tn = d is SqliteDialect ? q(table) : d.Qualified(c.Db, c.Schema, table);
+            string target = d is SqliteDialect ? q(table) : d.Qualified(c.Db, c.Schema, table);
             // infer a type per column from the data
             var kinds = new string[t.Cols.Count];
             for (int i = 0; i < kinds.Length; i++)
@@ -54,20 +54,20 @@ public partial class Api
             };
             // In replace mode a failed DROP is ignored, so a table that does not exist yet does
             // not stop the load.
-            if (mode != "append") { try { ExecNonQuery(c.C, "DROP TABLE " + Tn); } catch { } }
+            if (mode != "append") { try { ExecNonQuery(c.C, "DROP TABLE " + target); } catch { } }
             var exists = false;
             if (mode == "append")
             {
                 // In append mode the count probe is only an existence check. If it fails, the
                 // table is created below with the inferred types.
-                try { ScalarLong(c.C, "SELECT COUNT(*) FROM " + Tn); exists = true; } catch { }
+                try { ScalarLong(c.C, "SELECT COUNT(*) FROM " + target); exists = true; } catch { }
             }
             if (!exists)
             {
                 // On append to an existing table the inferred kinds are not applied to its
                 // columns. They only decide how parameter values are typed.
                 var cols = t.Cols.Select((col, i) => q(col) + " " + ColType(kinds[i]));
-                ExecNonQuery(c.C, "CREATE TABLE " + Tn + " (" + string.Join(", ", cols) + ")");
+                ExecNonQuery(c.C, "CREATE TABLE " + target + " (" + string.Join(", ", cols) + ")");
             }
             int loaded = 0;
             // All INSERT chunks share one transaction, so a failing chunk leaves none of the rows
@@ -81,8 +81,8 @@ public partial class Api
                 var chunkRows = t.Rows.Skip(start).Take(per).ToList();
                 using var cmd = c.C.CreateCommand();
                 cmd.Transaction = tr;
-                var sb = new StringBuilder("INSERT INTO " + Tn + " (" + string.Join(", ", t.Cols.Select(q)) + ") VALUES ");
-                int pi2 = 0;
+                var sb = new StringBuilder("INSERT INTO " + target + " (" + string.Join(", ", t.Cols.Select(q)) + ") VALUES ");
+                int paramNo = 0;
                 for (int ri = 0; ri < chunkRows.Count; ri++)
                 {
                     if (ri > 0) sb.Append(", ");
@@ -96,7 +96,7 @@ public partial class Api
                         if (v == null) sb.Append("NULL");
                         else
                         {
-                            var pm = cmd.CreateParameter(); pm.ParameterName = "@p" + pi2++;
+                            var pm = cmd.CreateParameter(); pm.ParameterName = "@p" + paramNo++;
                             var str = v.ToString();
                             // A value that fails to parse for its column kind is sent as the raw
                             // string. This applies to an empty string in an int or num column,

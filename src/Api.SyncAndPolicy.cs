@@ -211,9 +211,9 @@ public partial class Api
         // With no team profiles set up, every user is admin; once profiles exist, anyone not
         // listed is a viewer.
         if (string.IsNullOrEmpty(prof)) return "admin"; // no profiles yet = the original desktop user
-        var th = JsonNode.Parse(prof) as JsonObject;
-        if (th == null || th.Count == 0) return "admin";
-        return (th[user] as JsonObject)?["role"]?.ToString() ?? "viewer";
+        var profiles = JsonNode.Parse(prof) as JsonObject;
+        if (profiles == null || profiles.Count == 0) return "admin";
+        return (profiles[user] as JsonObject)?["role"]?.ToString() ?? "viewer";
     }
     private static string PolicyOf(JsonObject ds) => (ds["opts"] as JsonObject)?["policy"]?.ToString() ?? "full";
     private static bool MaskOn(JsonObject ds) => (ds["opts"] as JsonObject)?["mask"]?.ToString() == "true";
