@@ -404,7 +404,7 @@ public partial class Api
         // "Delete everywhere" must travel with the rest of the bundle.
         var deleted = new JsonObject();
         // Tombstones are written as round-trip ("o") timestamps, keyed by the store's own key.
-        foreach (var kv2 in _store.Tombstones()) deleted[kv2.Key] = kv2.Value.ToString("o");
+        foreach (var tombstone in _store.Tombstones()) deleted[tombstone.Key] = tombstone.Value.ToString("o");
         bundle["deleted"] = deleted;
         return bundle;
     }

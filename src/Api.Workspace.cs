@@ -375,9 +375,9 @@ public partial class Api
                 loadLog.Add(new Dictionary<string, object> { ["alias"] = alias, ["rows"] = loaded, ["ms"] = sw.ElapsedMilliseconds, ["capped"] = loaded >= cap });
             }
             var results = new List<object>();
-            foreach (string q0 in Executor.Split(sql))
+            foreach (string stmt in Executor.Split(sql))
             {
-                var res = Executor.Run(cn, q0, 1, 1000, 0, 1000, 0);
+                var res = Executor.Run(cn, stmt, 1, 1000, 0, 1000, 0);
                 results.Add(res);
                 if (!(bool)res["success"]) break;
             }

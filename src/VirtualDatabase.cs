@@ -48,7 +48,7 @@ namespace Setu.Server
             // A non-query result counts as affected rows only when it is one row with an
             // "affected" column; every other shape reports 0.
             if (!t.Columns.Contains("affected") || t.Rows.Count != 1) return 0;
-            return Convert.ToInt32(((DataRow)t.Rows[0])["affected"]);
+            return Convert.ToInt32(t.Rows[0]["affected"]);
         }
         public override object ExecuteScalar()
         {
