@@ -304,7 +304,7 @@ namespace Setu.Server
                 var cred = string.IsNullOrEmpty(ci.User) ? "" : Uri.EscapeDataString(ci.User) + ":" + Uri.EscapeDataString(ci.Password ?? "") + "@";
                 // Credentials are URL-escaped so characters like '@' or ':' in a password don't
                 // break the URI; TLS is added only when Ssl is "require".
-                uri = "mongodb://" + cred + ci.Host + ":" + (ci.Port > 0 ? ci.Port : 27017) + "/" + (ci.Ssl == "require" ? "?tls=true" : "");
+                uri = "mongodb://" + cred + ci.Host + ":" + (ci.Port > 0 ? ci.Port : DefaultPort) + "/" + (ci.Ssl == "require" ? "?tls=true" : "");
             }
             return new MongoConnection(uri, string.IsNullOrEmpty(database) ? ci.Database : database);
         }
