@@ -1,20 +1,7 @@
-using System.Data.Common;
 using System.Data;
 using System.Diagnostics;
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Net.Mail;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Xml.Linq;
-using Microsoft.AspNetCore.Http.Features;
-using Npgsql;
-using MySqlConnector;
-using Renci.SshNet;
-using Setu;
-using MongoDB.Bson;
-using MongoDB.Bson.IO;
 using MongoDB.Driver;
 
 namespace Setu.Server;

@@ -1,9 +1,6 @@
-using System.Data.Common;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Xml.Linq;
 using System.Text.RegularExpressions;
 
 namespace Setu.Server;

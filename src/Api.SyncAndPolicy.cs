@@ -1,15 +1,8 @@
 using System.Globalization;
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http.Features;
-using MongoDB.Bson;
 using MongoDB.Driver;
-using MySqlConnector;
-using Npgsql;
-using Microsoft.Data.SqlClient;
-using Renci.SshNet;
 
 namespace Setu.Server;
 

@@ -2,18 +2,9 @@ using System.Data.Common;
 using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
-using System.Net.Http.Headers;
-using System.Net.Mail;
-using System.IO.Compression;
 using Microsoft.Data.Sqlite;
-using MySqlConnector;
-using Npgsql;
-using Microsoft.Data.SqlClient;
 using MongoDB.Driver;
-using MongoDB.Bson;
-using Renci.SshNet;
 
 namespace Setu.Server;
 

@@ -1,11 +1,8 @@
 using System.Data.Common;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Npgsql;
 using Microsoft.Data.SqlClient;
-using Microsoft.Data.Sqlite;
-using MySqlConnector;
 
 namespace Setu.Server;
 

@@ -1,10 +1,6 @@
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Microsoft.Data.SqlClient;
-using MySqlConnector;
-using Npgsql;
 
 namespace Setu.Server;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using System.Text.Json.Nodes;
 

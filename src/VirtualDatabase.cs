@@ -5,8 +5,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Text.Json;
-using MongoDB.Bson;
 using MongoDB.Driver;
 using Microsoft.Data.Sqlite;
 
